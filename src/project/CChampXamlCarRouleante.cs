@@ -429,7 +429,7 @@ public void SetOpacicte(double dOpacite){
 		MaterialGroup myMaterialGroup = new MaterialGroup();
 		myMaterialGroup.Children.Add(new DiffuseMaterial(r));
 		
-		GeometryModel3D model = (GeometryModel3D)m_clItemGroup.Children[0];
+		GeometryModel3D model = (GeometryModel3D)m_clItemGroup.Children[nIndice];
 		model.Material = myMaterialGroup;
 		
 		m_clBrush = r;

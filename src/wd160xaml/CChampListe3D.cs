@@ -241,6 +241,12 @@ namespace wd160xaml
 		{
 			Initialized +=  new  EventHandler(_OnInitialized);
 			Loaded      +=  new  RoutedEventHandler(_OnLoaded);
+			MouseLeftButtonDown +=  new  MouseButtonEventHandler(onLButtonDown);
+			MouseLeftButtonUp   +=  new  MouseButtonEventHandler(OnLButtonUp);
+			MouseMove   +=  new  MouseEventHandler(onMouseMove);
+			MouseWheel  +=  new  MouseWheelEventHandler(OnMouseWheel);
+			MouseEnter  +=  new  MouseEventHandler(onMouseEnter);
+			MouseLeave  +=  new  MouseEventHandler(onMouseLeave);
 		}
 
 		public void InitRotationAuto()

@@ -52,6 +52,13 @@ namespace wd160xaml
                 return false;
             }
           
+            // pas d'événement WPF pour la sélection du CChampListe3D : la liste le simule vers cette page
+            if (cChamp is CChampListe3D && sNomEvent==CChampListe3D.sNOMEVE_SELECTION)
+            {
+                ((CChampListe3D)cChamp).m_clMainPage = this;
+                return true;
+            }
+
             var descCollection = TypeDescriptor.GetEvents(cChamp);
             EventDescriptor prop = descCollection.Find(sNomEvent, true);  
             if (prop!=null)
@@ -140,7 +147,9 @@ namespace wd160xaml
                 return false;
             }
             Type oType = cChamp.GetType();
-            MethodInfo mi = oType.GetMethod(sNomMethode);
+            // la surcharge est choisie selon les types des paramètres empilés
+            Type[] TabTypes = (TabParametres==null) ? Type.EmptyTypes : Type.GetTypeArray(TabParametres);
+            MethodInfo mi = oType.GetMethod(sNomMethode,TabTypes);
             if (mi==null)
             {
                 _SetLastError(nNUMERR.METHODENONTROUVE);
@@ -186,7 +195,10 @@ namespace wd160xaml
 		{
             XASSERT(true);
             String sNomChamp = clChamp.Name;
-            onXAMLEvent(m_pPrivateObjPrj,sNomChamp,sNomEvent);
+            if  (m_bMode64Bits)
+                onXAMLEvent64(m_pPrivateObjPrj,sNomChamp,sNomEvent);
+            else
+                onXAMLEvent(m_pPrivateObjPrj,sNomChamp,sNomEvent);
 		}
 
 		// Memorise l'erreur la plus récente pour le sGetLastError +++++
