@@ -98,27 +98,27 @@ namespace wd160xaml.Exemple
             foreach (string sImage in TabImages)
             {
                 string sChemin = Path.GetFullPath(sImage);
-                bAppelle(clChamp, "Carrousel", "ListeAjoute", Path.GetFileName(sChemin), sChemin);
+                Appelle(clChamp, "Carrousel", "ListeAjoute", Path.GetFileName(sChemin), sChemin);
 
                 // WinDev donne aussi une image depuis sa mémoire
                 byte[] aImage = File.ReadAllBytes(sChemin);
                 IntPtr pImage = Marshal.AllocHGlobal(aImage.Length);
                 Marshal.Copy(aImage, 0, pImage, aImage.Length);
-                bAppelle(clChamp, "Carrousel", "ListeAjouteImgMem", Path.GetFileName(sChemin) + " (mémoire)", pImage, (long)aImage.Length);
+                Appelle(clChamp, "Carrousel", "ListeAjouteImgMem", Path.GetFileName(sChemin) + " (mémoire)", pImage, (long)aImage.Length);
                 if (sImage == TabImages[0])
                 {
-                    bAppelle(clChamp, "Cube", "bSetImage", sChemin, 0);
-                    bAppelle(clChamp, "Cube", "bSetImageImgMem", pImage, (long)aImage.Length, 3);
+                    Appelle(clChamp, "Cube", "bSetImage", sChemin, 0);
+                    Appelle(clChamp, "Cube", "bSetImageImgMem", pImage, (long)aImage.Length, 3);
                 }
                 Marshal.FreeHGlobal(pImage);
             }
             if (TabImages.Length == 0)
                 for (int i = 1; i <= 3; i++)
-                    bAppelle(clChamp, "Carrousel", "ListeAjoute", "Item " + i, "");
+                    Appelle(clChamp, "Carrousel", "ListeAjoute", "Item " + i, "");
 
-            bAppelle(clChamp, "Carrousel", "Rebuild3D");
-            bAppelle(clChamp, "Carrousel", "InitRotationAuto");
-            bAppelle(clChamp, "Cube", "InitRotationAuto");
+            Appelle(clChamp, "Carrousel", "Rebuild3D");
+            Appelle(clChamp, "Carrousel", "InitRotationAuto");
+            Appelle(clChamp, "Cube", "InitRotationAuto");
 
             clChamp.bSetProp("Bouton", "Background", 0x00A0FF); // couleur WinDev 0xBBGGRR : orange
             clChamp.bSetProp("Carrousel", "nValeur", 1);
@@ -129,14 +129,12 @@ namespace wd160xaml.Exemple
         }
 
         // empile les paramètres puis appelle la méthode, comme le runtime WinDev
-        static bool bAppelle(CWPFControlInHwnd clChamp, string sNomChamp, string sNomMethode, params object[] TabParametres)
+        static void Appelle(CWPFControlInHwnd clChamp, string sNomChamp, string sNomMethode, params object[] TabParametres)
         {
             foreach (object clParametre in TabParametres)
                 clChamp.PushParamAvantAppelMethode(clParametre);
-            bool bOK = clChamp.bAppelMethode(sNomChamp, sNomMethode);
-            if (!bOK)
+            if (!clChamp.bAppelMethode(sNomChamp, sNomMethode))
                 Console.WriteLine(sNomChamp + "." + sNomMethode + " : échec");
-            return bOK;
         }
     }
 }
