@@ -245,6 +245,7 @@ public void SetOpacicte(double dOpacite){
                 double d2 = 1 / d1;
                 m_clGroupScaleTransform.ScaleX = m_clScaleInitial.X *d2;
                 m_clGroupScaleTransform.ScaleY = m_clScaleInitial.Y * d1;
+                m_clScale = new Vector3D(m_clGroupScaleTransform.ScaleX, m_clGroupScaleTransform.ScaleY, m_clScale.Z);
             }
         }
 

@@ -494,7 +494,7 @@ namespace wd160xaml
 				return;
 			if(m_bRotationAutomatique)
 				_StopAnimation();
-			else
+			else if(m_bAnimation)
 			{
 				m_bRotationAutomatique=true;
 				_LanceAnimSurUnPas();

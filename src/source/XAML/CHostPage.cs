@@ -61,9 +61,11 @@ namespace wd160xaml
 
             var descCollection = TypeDescriptor.GetEvents(cChamp);
             EventDescriptor prop = descCollection.Find(sNomEvent, true);  
-            if (prop!=null)
+            // le gestionnaire prend le type de l'événement (souris, clavier...) dont les arguments dérivent de RoutedEventArgs
+            Delegate clGestionnaire = (prop==null) ? null : Delegate.CreateDelegate(prop.EventType,this,new System.Windows.RoutedEventHandler(this._onWPFEvent).Method,false);
+            if (clGestionnaire!=null)
             {
-                prop.AddEventHandler(cChamp,new System.Windows.RoutedEventHandler(this._onWPFEvent));
+                prop.AddEventHandler(cChamp,clGestionnaire);
                 return true;
             }
             
@@ -148,7 +150,7 @@ namespace wd160xaml
             }
             Type oType = cChamp.GetType();
             // la surcharge est choisie selon les types des paramètres empilés
-            Type[] TabTypes = (TabParametres==null) ? Type.EmptyTypes : Type.GetTypeArray(TabParametres);
+            Type[] TabTypes = (TabParametres==null) ? Type.EmptyTypes : Array.ConvertAll(TabParametres, clParam => (clParam==null) ? typeof(object) : clParam.GetType());
             MethodInfo mi = oType.GetMethod(sNomMethode,TabTypes);
             if (mi==null)
             {
@@ -177,7 +179,7 @@ namespace wd160xaml
         {
             try
             {
-                FrameworkElement cSourceChamp = clArgs.Source as FrameworkElement;
+                FrameworkElement cSourceChamp = clSender as FrameworkElement;
 
                 String sNomChamp = cSourceChamp.Name;
                 String sNomEvent = clArgs.RoutedEvent.Name;
