@@ -326,10 +326,10 @@ namespace wd160xaml {
 			return clGroup.Clone();
 		}
 
-        private static void XASSERT(bool bCOndition) {
+        private static void XASSERT(bool bCondition) {
         }
 
-        private static void XASSERTC(bool bCOndition, string sMessage) {
+        private static void XASSERTC(bool bCondition, string sMessage) {
         }
 
 

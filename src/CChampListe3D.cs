@@ -55,15 +55,15 @@ namespace wd160xaml
 		public TextBlock m_clLibelleSurvol;
 
 		//Position de la souris et angle lors du clic
-		private Point  m_clPosSouriClic;
+		private Point  m_clPosSourisClic;
 		private double m_dAngleClic;
 
 		//Sélection par clic en cours
 		private bool m_bInSelectionParClic;
 
 		//Résultat du hit test
-		private CWDListBox3DItem m_ciHitTest;
-		private double m_ciHitTestDistance;
+		private CWDListBox3DItem m_clHitTest;
+		private double m_dHitTestDistance;
 		private int m_nHitTestIndice;
 
 		public int nValeur
@@ -130,7 +130,7 @@ namespace wd160xaml
 				for (int i=0; i<this.Items.Count;i++)
 				{
 					CWDListBox3DItem clItem=(CWDListBox3DItem) this.Items[i];
-					clItem.SetOpacicte(m_dOpaciteNonSel);
+					clItem.SetOpacite(m_dOpaciteNonSel);
 				}
 			}
 		}
@@ -328,8 +328,8 @@ namespace wd160xaml
 
 		public int nFindElementFromPosXY(Point clPoint)
 		{
-			m_ciHitTest =null;
-			m_ciHitTestDistance=9.999999e+6;
+			m_clHitTest =null;
+			m_dHitTestDistance=9.999999e+6;
 			m_nHitTestIndice=-1;
 			VisualTreeHelper.HitTest(m_clMainViewport3D,null,
 				new HitTestResultCallback(this.nHTResultCallBack), 
@@ -352,10 +352,10 @@ namespace wd160xaml
 				if(  clItem.clItemGroup.Children.Contains(curModel) )
 				{
 					double d=(clResult.DistanceToRayOrigin) ;
-					if(d< m_ciHitTestDistance)
+					if(d< m_dHitTestDistance)
 					{
-						m_ciHitTest=clItem;
-						m_ciHitTestDistance=d;
+						m_clHitTest=clItem;
+						m_dHitTestDistance=d;
 						m_nHitTestIndice=i;
 					}
 				}
@@ -439,7 +439,7 @@ namespace wd160xaml
 			Point pos2d = clEventArg.GetPosition(this);
 			//Là il faut tenir compte de l'erreur de precision de l'utilisateur ...
 			int nMargeError=6;
-			Rect r=new Rect(m_clPosSouriClic.X-nMargeError,m_clPosSouriClic.Y-nMargeError,
+			Rect r=new Rect(m_clPosSourisClic.X-nMargeError,m_clPosSourisClic.Y-nMargeError,
 				nMargeError*2,nMargeError*2);
 			if(!r.Contains(pos2d))
 				return;
@@ -465,9 +465,9 @@ namespace wd160xaml
 				return;
 
 			m_bRotationAutomatique = false;
-			int dSens=-clWheelEventArg.Delta/120;//6=360/60
+			int nSens=-clWheelEventArg.Delta/120;//6=360/60
 
-			double dAnglePourUnCranMolette=dSens*360/nNbItem; //=6 ou 30=360/12 ou 15=360/24
+			double dAnglePourUnCranMolette=nSens*360/nNbItem; //=6 ou 30=360/12 ou 15=360/24
 			int nDuree=100;
 			if(m_clAnim == null)
 			{
@@ -482,13 +482,13 @@ namespace wd160xaml
 			}			
 		}
 
-		public void onMouseEnter(Object clSender, MouseEventArgs clWheelEventArg)
+		public void onMouseEnter(Object clSender, MouseEventArgs clMouseEventArg)
 		{
 			if(m_bInSelectionParClic)
 				return;
 			_StopAnimation();
 		}
-		public void onMouseLeave(Object clSender, MouseEventArgs clWheelEventArg)
+		public void onMouseLeave(Object clSender, MouseEventArgs clMouseEventArg)
 		{
 			if(m_bInSelectionParClic)
 				return;
@@ -504,7 +504,7 @@ namespace wd160xaml
 		{
 			if(m_bInSelectionParClic)
 				return;
-			m_clPosSouriClic=  clMouseEventArg.GetPosition(this);
+			m_clPosSourisClic=  clMouseEventArg.GetPosition(this);
 			m_dAngleClic=_dCurrentRotationAngle();
 		}
 
@@ -517,13 +517,13 @@ namespace wd160xaml
 			if(clMouseEventArg.LeftButton == MouseButtonState.Pressed)
 			{
 				double dCurrentRotationAngle=_dCurrentRotationAngle();				
-				int deltaY=(int)(pos2d.Y - m_clPosSouriClic.Y);	
+				int deltaY=(int)(pos2d.Y - m_clPosSourisClic.Y);	
 				if(!m_bVertical)
-					deltaY=(int)(pos2d.X - m_clPosSouriClic.X);	//en horizontale
+					deltaY=(int)(pos2d.X - m_clPosSourisClic.X);	//en horizontale
 
 				double dAngleFinal=(double)m_dAngleClic+(deltaY*360/this.Height);				
-				int dureeLancageRotation=0;
-				_RotateModel(dCurrentRotationAngle,dAngleFinal,dureeLancageRotation);
+				int nDureeLancementRotation=0;
+				_RotateModel(dCurrentRotationAngle,dAngleFinal,nDureeLancementRotation);
 				return;
 			}
 			else if(clMouseEventArg.LeftButton != MouseButtonState.Pressed )
@@ -557,19 +557,19 @@ namespace wd160xaml
 			if(nNbItem==0)
 				return;
 
-			double nRotationFinale=nNumItem*360/nNbItem-90;//-90 pour l'initialisation on avance de 90 degres sens trigo
-			if(nRotationFinale<0)
-				nRotationFinale+=360;
+			double dRotationFinale=nNumItem*360/nNbItem-90;//-90 pour l'initialisation on avance de 90 degres sens trigo
+			if(dRotationFinale<0)
+				dRotationFinale+=360;
 
 			//gestion de l'angle negatif de la rotation
-			if(dCurrentRotationAngle>nRotationFinale+180)
-				nRotationFinale+=360;
-			if(dCurrentRotationAngle<nRotationFinale-180)
-				nRotationFinale-=360;
+			if(dCurrentRotationAngle>dRotationFinale+180)
+				dRotationFinale+=360;
+			if(dCurrentRotationAngle<dRotationFinale-180)
+				dRotationFinale-=360;
 
 			m_bRotationAutomatique = false;
 			int nDuree=400;
-			_RotateModel(dCurrentRotationAngle,nRotationFinale,nDuree);
+			_RotateModel(dCurrentRotationAngle,dRotationFinale,nDuree);
 		}
 
 
@@ -594,7 +594,7 @@ namespace wd160xaml
 
 		}
 
-		protected void _RotateModel(double dStartAngle, double dEndAngle, int dDuration)
+		protected void _RotateModel(double dStartAngle, double dEndAngle, int nDuree)
 		{
 			//on surcharge l'anim courante --> stop d'office l'anim courante
 			if(m_clAnimationClock == null)
@@ -616,7 +616,7 @@ namespace wd160xaml
 			m_clAnim.From = dStartAngle;
 			m_clAnim.To = dEndAngle;
 			m_clAnim.BeginTime = null;
-			m_clAnim.Duration = new Duration(new TimeSpan(0, 0, 0, 0, dDuration));
+			m_clAnim.Duration = new Duration(new TimeSpan(0, 0, 0, 0, nDuree));
 
 			// Associate the animation with the AxisAngleRotation3D object.
 			// Since the animation building blocks for 3-D objects are defined by the 
@@ -655,12 +655,12 @@ namespace wd160xaml
 
 
 
-			AxisAngleRotation3D m_groupRotate = m_clGroupRotateTransformY.Rotation as AxisAngleRotation3D;
+			AxisAngleRotation3D clRotation = m_clGroupRotateTransformY.Rotation as AxisAngleRotation3D;
 
-			if(m_groupRotate!=null)
+			if(clRotation!=null)
 			{
 				//pousse le angle affiché(courant) a des fin de tri
-				m_groupRotate.Angle = m_clRotation3DUnusedPourAnim.Angle;
+				clRotation.Angle = m_clRotation3DUnusedPourAnim.Angle;
 
 				TrieObjet3DParDistance();
 
@@ -850,9 +850,9 @@ namespace wd160xaml
 			int nlargeur = (int)this.Width - 1;
 			int nhauteur = (int)this.Height - 1;
 			//on longe les deux bords
-			int nfoo=10; //Argh 10000 > 100 lent ... mais plus clean !!
+			int nPas=10; //Argh 10000 > 100 lent ... mais plus clean !!
 
-			for(int x=0; x < nlargeur; x+= nfoo)
+			for(int x=0; x < nlargeur; x+= nPas)
 			{
 				if(nFindElementFromPosXY(new Point(x,0))!=-1)
 					return true; //une pixel en haut touche
@@ -860,7 +860,7 @@ namespace wd160xaml
 					return true; //une pixel en bas touche
 			}
 
-			for(int y=0; y < nhauteur; y+= nfoo)
+			for(int y=0; y < nhauteur; y+= nPas)
 			{
 				if(nFindElementFromPosXY(new Point(0,y))!=-1)
 					return true; //une pixel a gauche touche
@@ -997,7 +997,7 @@ namespace wd160xaml
 				//ajout du groupItem a la pattern
 				m_clModelItems.Children.Add(clItemCourant.clItemGroup);
 
-				clItemCourant.bInitTexture();
+				clItemCourant.InitTexture();
 				dAngleCourant+=dAngleEntreDeuxItems;
 			}
 
@@ -1066,15 +1066,15 @@ namespace wd160xaml
 
 		#region tratement d'erreurs
 		private static void XASSERT(
-			System.Boolean bCOndition)
+			System.Boolean bCondition)
 		{
-			Debug.Assert(bCOndition);
+			Debug.Assert(bCondition);
 		}
 
 		private static void XASSERT(
-			System.Boolean bCOndition,System.String sMessage)
+			System.Boolean bCondition,System.String sMessage)
 		{
-			Debug.Assert(bCOndition,sMessage);
+			Debug.Assert(bCondition,sMessage);
 		}
 		#endregion
 

@@ -215,9 +215,9 @@ namespace wd160xaml
             m_sLastErrorMessage = sMoreInfo;
 		}
        
-        private static void  XASSERT(bool bCOndition)
+        private static void  XASSERT(bool bCondition)
         {}
-        private static void  XASSERT(bool bCOndition,string sMessage)
+        private static void  XASSERT(bool bCondition,string sMessage)
         {}
 
     }

@@ -55,7 +55,7 @@ namespace wd160xaml {
             }
         }
 
-        public double bAngleY {
+        public double dAngleY {
             get {
                 return m_dAngleY;
             }
@@ -112,7 +112,7 @@ namespace wd160xaml {
             }
         }
 
-        public void bInitTexture() {
+        public void InitTexture() {
             if (m_clImageFromMemBuffer != null) {
                 _bInitTextureImageFromBI(m_clImageFromMemBuffer);
             } else if (sNomImageSrc == "") {
@@ -128,7 +128,7 @@ namespace wd160xaml {
         }
 
 
-public void SetOpacicte(double dOpacite){
+public void SetOpacite(double dOpacite){
     if (!m_bSelected)
         m_clBrush.Opacity = dOpacite;
 }
@@ -289,10 +289,10 @@ public void SetOpacicte(double dOpacite){
             return clGroup.Clone();
         }
 
-        private static void XASSERT(bool bCOndition) {
+        private static void XASSERT(bool bCondition) {
         }
 
-        private static void XASSERTC(bool bCOndition, string sMessage) {
+        private static void XASSERTC(bool bCondition, string sMessage) {
         }
     }
 }

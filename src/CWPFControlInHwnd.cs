@@ -26,14 +26,14 @@ namespace wd160xaml
         public  IntPtr hCreatePage(IntPtr hParent,IntPtr pChampOBJ,int dwStyle,int nX,int nY,int nWidth,int nHeight)
         {
             XASSERT(!m_bCree);
-            HwndSourceParameters cHWNDParamters = new HwndSourceParameters("WPF2WDHwndWrapper");
-            cHWNDParamters.PositionX = nX;
-            cHWNDParamters.PositionY= nY;
-            cHWNDParamters.Height = nHeight;
-            cHWNDParamters.Width = nWidth;
-            cHWNDParamters.ParentWindow = hParent;
-            cHWNDParamters.WindowStyle = dwStyle;
-            m_clHwndSource = new HwndSource(cHWNDParamters);
+            HwndSourceParameters cHWNDParameters = new HwndSourceParameters("WPF2WDHwndWrapper");
+            cHWNDParameters.PositionX = nX;
+            cHWNDParameters.PositionY= nY;
+            cHWNDParameters.Height = nHeight;
+            cHWNDParameters.Width = nWidth;
+            cHWNDParameters.ParentWindow = hParent;
+            cHWNDParameters.WindowStyle = dwStyle;
+            m_clHwndSource = new HwndSource(cHWNDParameters);
 
             m_clHostedPage = new CHostPage(pChampOBJ);
             m_clHwndSource.RootVisual = m_clHostedPage;
@@ -100,8 +100,8 @@ namespace wd160xaml
             try
             {
                 // instancie une page en XAML
-                WDCaroussel plToImplement = new WDCaroussel();
-                m_clHostedPage.ChangeFils(plToImplement);
+                WDCaroussel clCaroussel = new WDCaroussel();
+                m_clHostedPage.ChangeFils(clCaroussel);
             }
             catch(System.Exception ex)
             {
@@ -219,9 +219,9 @@ namespace wd160xaml
             m_clTabParametres = null; // resetté après appel
             return bRetour;
         }
-        private static void  XASSERT(bool bCOndition)
+        private static void  XASSERT(bool bCondition)
         {}
-        private static void  XASSERT(bool bCOndition,string sMessage)
+        private static void  XASSERT(bool bCondition,string sMessage)
         {}
 
 
