@@ -175,13 +175,11 @@ namespace wd160xaml {
         }
         
         Vector3D _clGetAxeDeRotation() {
-            Vector3D sAxe = new Vector3D (0, 1, 1);
-            return	sAxe;
+            return new Vector3D(0, 1, 1);
         }
 
         Vector3D _clGetAxeSecondaire() {
-            Vector3D sAxe = new Vector3D(1, 0, 1 );
-            return sAxe;
+            return new Vector3D(1, 0, 1);
         }
         
 	    public void _InitModels() {
@@ -263,7 +261,6 @@ namespace wd160xaml {
 		}
 		myClock.Completed -= new EventHandler(_OnRotateEnded);
 		myClock.CurrentTimeInvalidated -= new EventHandler(_OnStepAnimation);
-		myClock = null;
 		
 		if (bAnimation) {
 			_RotateModel();	
@@ -306,10 +303,6 @@ namespace wd160xaml {
 		AxisAngleRotation3D myRotation1 = m_clGroupRotateTransformY.Rotation as AxisAngleRotation3D;	
 		AxisAngleRotation3D myRotation2 = m_clGroupRotateTransform2.Rotation as AxisAngleRotation3D;	
 
-		double dAngleCourriant = (double)myClock.CurrentProgress;
-		double dAngleFrom = (double)m_clAnim.From;
-		double dAngleTo = (double)m_clAnim.To;
-
 		myRotation1.Angle = m_clRotation3DUnusedPourAnim.Angle;
 		myRotation2.Angle = - m_clRotation3DUnusedPourAnim.Angle/m_nDifferentielDeVitesse;
 		
@@ -320,7 +313,7 @@ namespace wd160xaml {
 			try {
 			clGroup = this.FindResource("MeshDuCube3D") as Model3DGroup;
 			} catch (Exception e) {
-				XASSERTC(false, e.Message.ToString());
+				XASSERTC(false, e.Message);
 				return null;
 			}
 			return clGroup.Clone();

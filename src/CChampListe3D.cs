@@ -223,7 +223,7 @@ namespace wd160xaml
 
 		private double m_dOpaciteNonSel=0.8;
 
-		//Subissance de l'utilisateur : Puissance MAX C'est utile aussi ...
+		//Angle sous lequel l'utilisateur voit le carrousel
 		private double m_dAngleObservateur=15;
 		private double m_dZoom=1;
 
@@ -266,7 +266,7 @@ namespace wd160xaml
 		}
 
 		// Ajoute un item dans la liste
-		unsafe public void ListeAjoute(String sLibelle,String sNomImage)
+		public void ListeAjoute(String sLibelle,String sNomImage)
 		{
 			CWDListBox3DItem clItem=new CWDListBox3DItem(this);
 			clItem.sLibelle=sLibelle;
@@ -365,9 +365,7 @@ namespace wd160xaml
 
 		public int Compare(Object clA,Object clB)
 		{
-			Model3D modelA = clA as Model3D;
-			Model3D modelB = clB as Model3D;
-			return Compare(modelA,modelB);
+			return Compare(clA as Model3D,clB as Model3D);
 		}
 
 		public int Compare(Model3D clA,Model3D clB)
@@ -376,10 +374,10 @@ namespace wd160xaml
 			double d1,d2;
 
 			Rect3D bounds = clA.Bounds;
-			p1 = new Point3D(bounds.X,clA.Bounds.Y,clA.Bounds.Z);
+			p1 = new Point3D(bounds.X,bounds.Y,bounds.Z);
 
 			Rect3D bounds2 = clB.Bounds;
-			p2 = new Point3D(bounds2.X,clB.Bounds.Y,clB.Bounds.Z);
+			p2 = new Point3D(bounds2.X,bounds2.Y,bounds2.Z);
 
 			//Ce serait mieux de prendre la boite englobante globale
 			//et de calaculer celle de l'item + la boite globale
@@ -465,7 +463,7 @@ namespace wd160xaml
 				return;
 
 			m_bRotationAutomatique = false;
-			int nSens=-clWheelEventArg.Delta/120;//6=360/60
+			int nSens=-clWheelEventArg.Delta/Mouse.MouseWheelDeltaForOneLine;//6=360/60
 
 			double dAnglePourUnCranMolette=nSens*360/nNbItem; //=6 ou 30=360/12 ou 15=360/24
 			int nDuree=100;
@@ -521,7 +519,7 @@ namespace wd160xaml
 				if(!m_bVertical)
 					deltaY=(int)(pos2d.X - m_clPosSourisClic.X);	//en horizontale
 
-				double dAngleFinal=(double)m_dAngleClic+(deltaY*360/this.Height);				
+				double dAngleFinal=m_dAngleClic+(deltaY*360/this.Height);				
 				int nDureeLancementRotation=0;
 				_RotateModel(dCurrentRotationAngle,dAngleFinal,nDureeLancementRotation);
 				return;
@@ -703,7 +701,6 @@ namespace wd160xaml
 
 			clock.Completed-=new EventHandler(_OnRotateEnded);
 			clock.CurrentTimeInvalidated-=new EventHandler(_OnStepAnimation);
-			clock=null;
 
 			if(m_bInSelectionParClic)
 			{
@@ -788,7 +785,7 @@ namespace wd160xaml
 
 		public void _InitViewPort3D()
 		{
-			FrameworkElement elem = this as FrameworkElement;
+			FrameworkElement elem = this;
 			XASSERT(elem!=null);
 
 			FrameworkElement Element3DContenue = _clFindViewport3D(elem);
@@ -810,7 +807,7 @@ namespace wd160xaml
 			for(int i=0; i<nNbEnfants; i++)
 			{
 				Visual clEnfant=VisualTreeHelper.GetChild(clParent,i) as Visual;
-				if(clEnfant is FrameworkElement && clEnfant is Viewport3D)
+				if(clEnfant is Viewport3D)
 					return clEnfant as FrameworkElement;
 
 				FrameworkElement clTrouve=_clFindViewport3D(clEnfant);
@@ -1029,12 +1026,11 @@ namespace wd160xaml
 		#endregion
 
 		#region Images
-		unsafe public BitmapImage clGetImageFromWDBuffer(System.IntPtr pBuffer,Int64 nSize)
+		public BitmapImage clGetImageFromWDBuffer(System.IntPtr pBuffer,Int64 nSize)
 		{
 			byte[] aImage=new byte[nSize];
 			Marshal.Copy(pBuffer,aImage,0,(int)nSize);
 			MemoryStream clMemoryStream = new MemoryStream(aImage);
-			byte* pChar= (byte*) pBuffer.ToPointer();
 
 			BitmapImage clBitmapImage=new BitmapImage();
 			clBitmapImage.BeginInit();
@@ -1064,7 +1060,7 @@ namespace wd160xaml
 
 		#endregion
 
-		#region tratement d'erreurs
+		#region traitement d'erreurs
 		private static void XASSERT(
 			System.Boolean bCondition)
 		{

@@ -28,21 +28,18 @@ namespace wd160xaml
         public CHostPage(IntPtr pPrivateObjPrj)
         {
             m_pPrivateObjPrj = pPrivateObjPrj;
-            if (Marshal.SizeOf(pPrivateObjPrj)==8)
+            if (IntPtr.Size==8)
                 m_bMode64Bits = true;
         } 
 
         // changer le controle WPF pris en compte
         public void ChangeFils(UIElement clElement)
         {
-            Type clType = clElement.GetType();
-            Type  clBaseType = typeof(Page);
-
             Children.Clear();
             Children.Add(clElement);
         }
 
-        // Ajoute un évenemnet  XAML qu'il faudra recopier dans WD --+
+        // Ajoute un événement XAML qu'il faudra recopier dans WD
         public bool bAjouteEvenement (string sNomChamp,string sNomEvent)
         {
             FrameworkElement cChamp = LogicalTreeHelper.FindLogicalNode(this,sNomChamp) as FrameworkElement;
@@ -72,8 +69,8 @@ namespace wd160xaml
             return false;
         }
 
-		// Change la valeur d'une propriété pour un champ donné --+
-        // donne la dernière erreur survenue ----+
+		// Change la valeur d'une propriété pour un champ donné
+        // donne la dernière erreur survenue
         public bool bSetPropriete(string sNomChamp,string sNomProp,object clValeur)
 		{
             FrameworkElement cChamp = LogicalTreeHelper.FindLogicalNode(this,sNomChamp) as FrameworkElement;
@@ -117,8 +114,8 @@ namespace wd160xaml
             return true;
         }
 
-        // Récupère la valeur d'une propriété pour un champ donné --+
-        // donne la dernière erreur survenue ----+
+        // Récupère la valeur d'une propriété pour un champ donné
+        // donne la dernière erreur survenue
         public object GetPropriete(string sNomChamp,string sNomProp)
 		{
             FrameworkElement cChamp = LogicalTreeHelper.FindLogicalNode(this,sNomChamp) as FrameworkElement;
@@ -166,15 +163,15 @@ namespace wd160xaml
             }
             catch (System.Exception e)
             {
-                _SetLastError(nNUMERR.METHODEEXECPTION,e.Message.ToString());
-                XASSERT(false,e.Message.ToString());
+                _SetLastError(nNUMERR.METHODEEXECPTION,e.Message);
+                XASSERT(false,e.Message);
                 return false;
             }
             return true;
         }
 
         
-        // Agrege l'evenement WPF --+
+        // Agrege l'evenement WPF
         protected void _onWPFEvent(object clSender,RoutedEventArgs clArgs)
         {
             try
@@ -195,7 +192,6 @@ namespace wd160xaml
 
         public void SimuleXAMLEvent(FrameworkElement clChamp,string sNomEvent)
 		{
-            XASSERT(true);
             String sNomChamp = clChamp.Name;
             if  (m_bMode64Bits)
                 onXAMLEvent64(m_pPrivateObjPrj,sNomChamp,sNomEvent);
@@ -203,7 +199,7 @@ namespace wd160xaml
                 onXAMLEvent(m_pPrivateObjPrj,sNomChamp,sNomEvent);
 		}
 
-		// Memorise l'erreur la plus récente pour le sGetLastError +++++
+		// Memorise l'erreur la plus récente pour le sGetLastError
         private void _SetLastError(nNUMERR nNumErr)
         {
             m_nLastError = (int)nNumErr;

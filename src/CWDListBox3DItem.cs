@@ -121,7 +121,7 @@ namespace wd160xaml {
                 try {
                     _bInitTextureImage();
                 } catch (Exception ex) {
-                    XASSERTC(false, ex.Message.ToString());
+                    XASSERTC(false, ex.Message);
                     _bInitTextureCouleur();
                 }
             }
@@ -283,7 +283,7 @@ public void SetOpacite(double dOpacite){
             try {
                 clGroup = m_clChampListeParent.FindResource("MeshDeBasePourItem3D") as Model3DGroup;
             } catch (Exception e) {
-                XASSERTC(false, e.Message.ToString());
+                XASSERTC(false, e.Message);
                 return null;
             }
             return clGroup.Clone();

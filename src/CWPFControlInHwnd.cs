@@ -43,13 +43,13 @@ namespace wd160xaml
             m_bCree = true;
             return hHandle;
         }
-        // renvoie l'erreur de la dernière opération +++
+        // renvoie l'erreur de la dernière opération
         public string sGetLastError()
         {
             return m_czLastError;
         }
 
-        // reset l'erreur courante ++
+        // reset l'erreur courante
         private void _RAZError()
         {
             m_czLastError="";
@@ -79,18 +79,18 @@ namespace wd160xaml
             catch(XamlParseException ex)
             {
                 // erreur de parsing XAML
-                m_czLastError = ex.Message.ToString();
+                m_czLastError = ex.Message;
                 return false;
             }
             catch(System.Exception ex)
             {
                 // autre erreur
-                m_czLastError = ex.Message.ToString();
+                m_czLastError = ex.Message;
                 return false;
             }
             return true;
         }
-        // fait apparaitre un controle style caroussel à des fin de démo ou tests --++
+        // fait apparaitre un controle style caroussel à des fin de démo ou tests
         public bool  bSetCaroussel()
         {
             XASSERT(m_bCree);
@@ -105,7 +105,7 @@ namespace wd160xaml
             }
             catch(System.Exception ex)
             {
-                m_czLastError = ex.Message.ToString();
+                m_czLastError = ex.Message;
                 return false;
             }
 
@@ -122,7 +122,7 @@ namespace wd160xaml
         }
 
      	// Modifie la taille du hwnd à la taille donnée
-		// le contenu doit s'adapter tout seul --+
+		// le contenu doit s'adapter tout seul
         public void SetSize (int nLargeur,int nHauteur)
         {
             XASSERT(m_bCree);
@@ -144,7 +144,7 @@ namespace wd160xaml
 
 
 		// Change la valeur d'une propriété pour un champ donné
-        //donne la dernière erreur survenue ----+
+        //donne la dernière erreur survenue
         public bool bSetProp(string sNomChamp,string sNomProp,object  Valeur)
         {
             XASSERT(m_bCree);
@@ -158,12 +158,12 @@ namespace wd160xaml
             }
             catch (System.Exception ex)
             {
-                m_czLastError = ex.Message.ToString();
+                m_czLastError = ex.Message;
                 return false;
             }
         }
         // Recupére  la valeur d'une propriété pour un champ donné
-        //donne la dernière erreur survenue ----+
+        //donne la dernière erreur survenue
         public string GetProp(string sNomChamp,string sNomProp)
         {
             XASSERT(m_bCree);
@@ -178,7 +178,7 @@ namespace wd160xaml
             }
             catch (System.Exception ex)
             {
-                m_czLastError = ex.Message.ToString();
+                m_czLastError = ex.Message;
                 return null;
             }
         }
@@ -205,7 +205,7 @@ namespace wd160xaml
 
             }
         }
-        // appelle une méthode sur le champ  ------+
+        // appelle une méthode sur le champ
         public bool bAppelMethode(string sNomChamp,string sNomMethode)
         {
             XASSERT(m_bCree);
